@@ -1,0 +1,128 @@
+namespace VelocityToEdge
+{
+    using System;
+    using System.Runtime.InteropServices;
+
+    /// <summary>
+    /// The Monitor tasks event args.
+    /// </summary>
+    [Guid("d5c43dd6-8e33-44c3-8564-c147fbe5e23e")]
+    [ComVisible(true)]
+    [ClassInterface(ClassInterfaceType.AutoDual)]
+    public class MonitorTasksEventArgs : EventArgs
+    {
+        /// <summary>
+        /// Gets or sets the message.
+        /// </summary>
+        /// <value>
+        /// The message.
+        /// </value>
+        public string Message { get; set; }
+
+        /// <summary>
+        /// Gets or sets the message id.
+        /// </summary>
+        /// <value>
+        /// The message id.
+        /// </value>
+        public int MessageId { get; set; }
+
+        /// <summary>
+        /// Gets or sets the type of the message.
+        /// </summary>
+        /// <value>
+        /// The type of the message.
+        /// </value>
+        public string MessageType { get; set; }
+
+        /// <summary>
+        /// Gets or sets the message time stamp.
+        /// </summary>
+        /// <value>
+        /// The message time stamp.
+        /// </value>
+        public DateTime MessageTimeStamp { get; set; }
+
+        /// <summary>
+        /// Gets or sets the velocity address.
+        /// </summary>
+        /// <value>
+        /// The velocity address.
+        /// </value>
+        public string VelocityAddress { get; set; }
+
+        /// <summary>
+        /// Gets or sets a value indicating whether this instance is alarm.
+        /// </summary>
+        /// <value>
+        ///   <c>true</c> if this instance is alarm; otherwise, <c>false</c>.
+        /// </value>
+        public bool IsAlarm { get; set; }
+
+        /// <summary>
+        /// Gets or sets the level.
+        /// </summary>
+        /// <value>
+        /// The level.
+        /// </value>
+        public int Level { get; set; }
+
+        /// <summary>
+        /// Gets or sets the controller id.
+        /// </summary>
+        /// <value>
+        /// The controller id.
+        /// </value>
+        public string ControllerId { get; set; }
+
+        /// <summary>
+        /// Gets or sets the name of the controller.
+        /// </summary>
+        /// <value>
+        /// The name of the controller.
+        /// </value>
+        public string ControllerName { get; set; }
+
+        /// <summary>
+        /// Gets or sets the old time.
+        /// </summary>
+        /// <value>
+        /// The old time.
+        /// </value>
+        public string OldTime { get; set; }
+
+        /// <summary>
+        /// Gets or sets the new time.
+        /// </summary>
+        /// <value>
+        /// The new time.
+        /// </value>
+        public string NewTime { get; set; }
+
+        /// <summary>
+        /// Gets or sets the time zone.
+        /// </summary>
+        /// <value>
+        /// The time zone.
+        /// </value>
+        public string TimeZone { get; set; }
+
+        /// <summary>
+        /// Gets or sets the task number.
+        /// </summary>
+        /// <value>
+        /// The task number.
+        /// </value>
+        public string TaskNumber { get; set; }
+
+        /// <summary>
+        /// Gets or sets the type of the velocity event.
+        /// </summary>
+        /// <value>
+        /// The type of the velocity event.
+        /// </value>
+        public string VelocityEventType { get; set; }
+
+        public Visibility Visibility { get; set; }
+    }
+}
