@@ -14,7 +14,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Timers;
 using System.Windows.Forms;
-using TelmeRa;
 using DalbeTia.Common.Encryption;
 using Microsoft.Win32;
 using Timer = System.Timers.Timer;
@@ -205,7 +204,7 @@ namespace VeltaTor
 
         public bool boolReconnectSDServer{ get; set; }
         public ConcurrentQueue<BatchProcessingDetails> BatchQueue { get; set; }
-        public TelmeRa.TelmeRa DataAccessLayer { get; set; }
+        public TelmeRa DataAccessLayer { get; set; }
         public Socket SocketSdServer { get; set; }
         public DataTable Timezones { get; set; }
         public List<string> ConnectedControllers { get; set; }
@@ -305,7 +304,13 @@ namespace VeltaTor
             Medium,
             High,
             Critical,
-            Exception
+            Exception,
+            Trace = All, Verbose = All, FunctionParameters = All,
+            Level1 = Low, Info = Low, Information = Low, Informational = Low, Normal = Low,
+            Level2 = Medium, Warning = Medium,
+            Error = High, Minimal = High,
+            Level4 = Critical, Fatal = Critical,
+            Level5 = Exception, Exceptions = Exception, SystemErrorLog = Exception
         }
 
         #endregion
@@ -662,7 +667,7 @@ namespace VeltaTor
 
         #region GetConfigurations
 
-        public void GetConfigurations(TelmeRa.TelmeRa objDataAccessLayer)
+        public void GetConfigurations(TelmeRa objDataAccessLayer)
         {
             try
             {
@@ -873,6 +878,30 @@ namespace VeltaTor
 
         #endregion
 
+        #region GetAcknowledgementFromController
+
+        /// <summary>
+        /// Waits until the controller's acknowledgement has cleared its current CommandId: SUCCESSFUL when the command passed, FAILED when it failed, TIMEOUT when no answer came in ControllerResponseWaitMilliseconds
+        /// </summary>
+        public string GetAcknowledgementFromController(string strControllerId)
+        {
+            var objExecutionProperties = ControllerBatchExecutionPropertiesList[strControllerId];
+            var strCommandId = objExecutionProperties.CommandId;
+            var intWaitedMilliseconds = 0;
+            while (objExecutionProperties.CommandId != null)
+            {
+                if (intWaitedMilliseconds >= ControllerResponseWaitMilliseconds)
+                {
+                    return "TIMEOUT";
+                }
+                Thread.Sleep(ControllerResponseLoopMilliseconds);
+                intWaitedMilliseconds += ControllerResponseLoopMilliseconds;
+            }
+            return objExecutionProperties.PassedCommands.ToString().Split(',').Contains(strCommandId) ? "SUCCESSFUL" : "FAILED";
+        }
+
+        #endregion
+
         #region Encryption decryption
 
         public string EncryptMessage(string data)
@@ -895,7 +924,7 @@ namespace VeltaTor
         /// <summary>
         /// Writes the message to the EdgeService, SDService or controller log file when its level reaches the configured logging level
         /// </summary>
-        public void WriteLogFile(string strControllerId, string strMessage, DebugLevel loggingLevel, short srtConfiguredLoggingLevel)
+        public void WriteLogFile(string strControllerId, string strMessage, DebugLevel loggingLevel, short srtConfiguredLoggingLevel = 0)
         {
             try
             {

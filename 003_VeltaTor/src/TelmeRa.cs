@@ -38,7 +38,7 @@ namespace VeltaTor
             }
         }
 
-        public void ExecuteNonQueryByCommand(string strProcedureName, List<Array> parameterList)
+        public void ExecuteNonQueryByCommand(string strProcedureName, List<Array> parameterList = null)
         {
             using (var comm = new SqlCommand())
             {
@@ -62,7 +62,7 @@ namespace VeltaTor
             }
         }
 
-        public DataTable GetDataSetByCommand(string strProcedureName, List<Array> parameterList)
+        public DataTable GetDataSetByCommand(string strProcedureName, List<Array> parameterList = null)
         {
             using (var comm = new SqlCommand())
             {

@@ -8,7 +8,6 @@ using System.Globalization;
 using System.Diagnostics;
 using System.Security.Cryptography.X509Certificates;
 
-using TelmeRa;
 
 namespace VeltaTor
 {

@@ -5,8 +5,7 @@ using System.IO;
 using System.Globalization;
 using System.Net.Sockets;
 using System.Threading.Tasks;
-using MiriVel;
-using TelmeRa;
+using static VeltaTor.MiriVel;
 using GpgApi;
 
 

@@ -4,7 +4,6 @@ using System.Data;
 using System.Globalization;
 using System.Net.Sockets;
 using System.Threading.Tasks;
-using TelmeRa;
 using System.Diagnostics;
 
 namespace VeltaTor

@@ -7,8 +7,7 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 
-using MiriVel;
-using TelmeRa;
+using static VeltaTor.MiriVel;
 
 #endregion
 
