@@ -26,13 +26,13 @@ namespace VeltaTor.Tests
 
         private string AcknowledgementFor(string strControllerMessage)
         {
-            var objAcknowledgement = Task.Run(() => _objMiriVel.GetAcknowledgementFromController("7"));
+            // the controller answers after the command was sent, while the service waits for it
             if (strControllerMessage != null)
             {
                 var byteMessage = Encoding.ASCII.GetBytes(strControllerMessage);
-                new RalveRia(_objMiriVel).ProcessMessageFromController("7", byteMessage.Length, byteMessage, null);
+                Task.Delay(200).ContinueWith(t => new RalveRia(_objMiriVel).ProcessMessageFromController("7", byteMessage.Length, byteMessage, null));
             }
-            return objAcknowledgement.Result;
+            return _objMiriVel.GetAcknowledgementFromController("7");
         }
 
         [Fact]
