@@ -16,25 +16,28 @@ namespace VeltaTor.Tests
             return File.Exists(strLog) ? File.ReadAllText(strLog) : "";
         }
 
+        private static string WaitForEdgeServiceLog(int intFrom, string strText)
+        {
+            for (var i = 0; i < 100 && !ReadEdgeServiceLog().Substring(intFrom).Contains(strText); i++)
+            {
+                Thread.Sleep(100);
+            }
+            return ReadEdgeServiceLog().Substring(intFrom);
+        }
+
         [Fact]
         public void ServiceStartsAndStopsUnderMonoService()
         {
-            var strLockFile = Path.Combine(BinFolder, "EdgeService.lock");
             var intLogLength = ReadEdgeServiceLog().Length;
 
-            Process.Start("sh", Path.Combine(Helpers.RepoRoot, "start.sh")).WaitForExit();
-            for (var i = 0; i < 100 && ReadEdgeServiceLog().Length == intLogLength; i++)
-            {
-                Thread.Sleep(100);
-            }
-            Assert.True(ReadEdgeServiceLog().Length > intLogLength, "the service wrote no log");
+            Process.Start("bash", Path.Combine(Helpers.RepoRoot, "start.sh")).WaitForExit();
+            var strLog = WaitForEdgeServiceLog(intLogLength, "Listening at 127.0.0.1:9810");
+            Assert.Contains("All configurations fetched from Database", strLog);
+            Assert.Contains("2 controllers loaded", strLog);
+            Assert.Contains("Listening at 127.0.0.1:9810", strLog);
 
-            Process.Start("sh", "-c \"kill $(cat " + strLockFile + ")\"").WaitForExit();
-            for (var i = 0; i < 100 && !ReadEdgeServiceLog().Substring(intLogLength).Contains("Service has stopped"); i++)
-            {
-                Thread.Sleep(100);
-            }
-            Assert.Contains("Service has stopped", ReadEdgeServiceLog().Substring(intLogLength));
+            Process.Start("sh", "-c \"kill $(cat " + Path.Combine(BinFolder, "EdgeService.lock") + ")\"").WaitForExit();
+            Assert.Contains("Service has stopped", WaitForEdgeServiceLog(intLogLength, "Service has stopped"));
         }
 
         [Theory]
