@@ -7,4 +7,4 @@ dotnet build VeltaTor.slnx
 bash stubs/SqlServer/start.sh
 bash db/setup.sh --sample
 export NTLM_USER_FILE="$(pwd)/stubs/SqlServer/ntlm_user_file"
-mono tests/VeltaTor.Tests/bin/Debug/net48/xunit.console.exe tests/VeltaTor.Tests/bin/Debug/net48/VeltaTor.Tests.dll
+mono tests/VeltaTor.Tests/bin/Debug/net48/xunit.console.exe tests/VeltaTor.Tests/bin/Debug/net48/VeltaTor.Tests.dll -noshadow "$@"

@@ -2,7 +2,7 @@
 -- door groups, schedules, holidays and one batch of each type.
 
 INSERT INTO Edge_ControllerMaster (ECM_ControllerId, ECM_ControllerName, ECM_VelocityAddress, ECM_IPAddress, ECM_MACAddress, ECM_TimeZone, ECM_Password, ECM_EnableSSH) VALUES
-(1, 'Front Door', '1.1.1', '127.0.0.2', '00:0E:1A:00:00:01', '(UTC) Coordinated Universal Time', 'admin1', TRUE),
+(1, 'Front Door', '1.1.1', '127.0.0.2', '00:0E:1A:00:00:01', '(UTC+00:00) Dublin, Edinburgh, Lisbon, London', 'admin1', TRUE),
 (2, 'Back Door', '1.1.2', '127.0.0.3', '00:0E:1A:00:00:02', '(UTC-05:00) Eastern Time (US & Canada)', '', FALSE);
 
 INSERT INTO Edge_Readers (ER_ReaderID, ER_ControllerID, ER_InterfaceID) VALUES (11, 1, 0), (12, 1, 1), (21, 2, 0);

@@ -13,7 +13,7 @@ INSERT INTO Edge_ResourceStrings VALUES ('3870', 'Edge'), ('3871', 'Velocity Edg
 INSERT INTO Edge_MiscProperties VALUES ('Version', '1.0');
 
 INSERT INTO Edge_TimeZones VALUES
-('(UTC) Coordinated Universal Time', 'UTC', 'UTC0', FALSE),
+('(UTC+00:00) Dublin, Edinburgh, Lisbon, London', 'Europe/London', 'GMT0BST', TRUE),
 ('(UTC-05:00) Eastern Time (US & Canada)', 'America/New_York', 'EST5EDT', TRUE),
 ('(UTC+01:00) Brussels, Copenhagen, Madrid, Paris', 'Europe/Paris', 'CET-1CEST', TRUE);
 
