@@ -33,7 +33,7 @@ INSERT INTO Edge_BatchMaster (EBM_BatchID, EBM_Name, EBM_BatchType) VALUES
 
 INSERT INTO Edge_BatchItems (EBI_BatchItemID, EBI_BatchID, EBI_BatchItemType, EBI_BatchItemValue) VALUES
 (11, 1, 'Door Groups', '1'), (12, 1, 'Schedules', '0'), (13, 1, 'Holiday Groups', '0'), (14, 1, 'Properties', '1'), (15, 1, 'IO Rules', '1'), (16, 1, 'DisableOtherAccessModes', '1'),
-(21, 2, 'AddModCredential', '1002'), (22, 2, 'DeleteCredential', '1001'),
+(21, 2, 'AddModCredential', '1002'), (22, 2, 'DeleteCredential', '1001'), (23, 2, 'AddModCredential', '1003'),
 (31, 3, 'All Credentials', '0'), (32, 3, 'Clear All Credentials', '0'),
 (41, 4, 'EnableOtherAccessModes', '0'),
 (51, 5, 'SaveConfiguration', '1');

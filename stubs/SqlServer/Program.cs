@@ -1,7 +1,8 @@
 // Stand-in for SQL Server, which can't be had here: a TDS listener on 127.0.0.1 that hands every stored-procedure call
 // of Mono's System.Data.SqlClient to MariaDB through MySqlConnector, as a stored-procedure call with the same parameter
-// names. It speaks only what that client sends and needs: PRELOGIN (no encryption, no MARS), LOGIN7 (any sign-in token
-// is accepted), RPC requests with named parameters, and the answers: result sets, row counts and errors.
+// names. It speaks only what that client sends and needs: PRELOGIN (no encryption), MARS (SMP sessions, since the service
+// uses one connection from several threads), LOGIN7 (any sign-in token is accepted), RPC requests with named parameters,
+// and the answers: result sets, row counts and errors.
 // Settings (environment): SQLSERVER_PORT (1433), SQLSERVER_MARIADB (MariaDB connection string without the database,
 // which comes from the client's LOGIN7).
 using System.Buffers.Binary;
@@ -19,56 +20,78 @@ Console.WriteLine("SQL Server stand-in listening at 127.0.0.1:" + intPort);
 while (true)
 {
     var objClient = objListener.AcceptTcpClient();
-    new Thread(() => new TdsSession(objClient, strMariaDb).Run()) { IsBackground = true }.Start();
+    new Thread(() => new TdsConnection(objClient, strMariaDb).Run()) { IsBackground = true }.Start();
 }
 
-internal class TdsSession
+/// <summary>
+/// One client connection: PRELOGIN, then its TDS messages either plain or, with MARS, in SMP sessions (one TdsSession each)
+/// </summary>
+internal class TdsConnection
 {
-    private const byte TypeSqlBatch = 0x01, TypeRpc = 0x03, TypeReply = 0x04, TypeAttention = 0x06, TypeLogin7 = 0x10, TypePrelogin = 0x12;
-    private const ushort DoneMore = 0x01, DoneError = 0x02, DoneCount = 0x10, DoneAttention = 0x20;
-    private static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
+    private const byte SmpSyn = 0x01, SmpAck = 0x02, SmpFin = 0x04, SmpData = 0x08;
+    private const uint SmpWindow = 4;
 
     private readonly TcpClient _objClient;
     private readonly NetworkStream _objStream;
-    private readonly string _strMariaDb;
-    private MySqlConnection _objConnection;
+    private readonly object _lockWrite = new object();
+    public readonly string MariaDb;
+    public string Database;
 
-    public TdsSession(TcpClient objClient, string strMariaDb)
+    public TdsConnection(TcpClient objClient, string strMariaDb)
     {
         _objClient = objClient;
         _objStream = objClient.GetStream();
-        _strMariaDb = strMariaDb;
+        MariaDb = strMariaDb;
     }
 
     public void Run()
     {
+        var objSessions = new Dictionary<ushort, SmpSession>();
         try
         {
             byte byteType;
             byte[] bytePayload;
-            while (ReadMessage(out byteType, out bytePayload))
+            if (!ReadMessage(out byteType, out bytePayload))
             {
-                var objReply = new MemoryStream();
-                var objWriter = new BinaryWriter(objReply, Encoding.Unicode);
-                switch (byteType)
+                return;
+            }
+            var isMars = TdsSession.ClientAsksForMars(bytePayload);
+            Write(TdsSession.Packets(TdsSession.Prelogin(isMars)).SelectMany(x => x).ToArray());
+            // LOGIN7 comes plain; with MARS, SMP sessions follow it
+            using (var objPlain = new TdsSession(this))
+            {
+                while ((objPlain.Database == null || !isMars) && ReadMessage(out byteType, out bytePayload))
                 {
-                    case TypePrelogin:
-                        WritePrelogin(objWriter);
+                    Write(TdsSession.Packets(objPlain.Handle(byteType, bytePayload)).SelectMany(x => x).ToArray());
+                }
+            }
+            byte[] byteSmp;
+            while ((byteSmp = ReadExactly(16)) != null)
+            {
+                var byteFlags = byteSmp[1];
+                var intSid = BitConverter.ToUInt16(byteSmp, 2);
+                var byteData = ReadExactly((int)BitConverter.ToUInt32(byteSmp, 4) - 16);
+                var intSeq = BitConverter.ToUInt32(byteSmp, 8);
+                var intWindow = BitConverter.ToUInt32(byteSmp, 12);
+                SmpSession objSession;
+                objSessions.TryGetValue(intSid, out objSession);
+                switch (byteFlags)
+                {
+                    case SmpSyn:
+                        objSessions[intSid] = new SmpSession(this, intSid, intWindow);
                         break;
-                    case TypeLogin7:
-                        Login(bytePayload, objWriter);
+                    case SmpAck:
+                        objSession?.Granted(intWindow);
                         break;
-                    case TypeRpc:
-                        Rpc(bytePayload, objWriter);
+                    case SmpData:
+                        objSession.Received(intSeq, intWindow, byteData);
                         break;
-                    case TypeAttention:
-                        WriteDone(objWriter, 0xFD, DoneAttention, 0);
-                        break;
-                    default:
-                        WriteDone(objWriter, 0xFD, 0, 0);
+                    case SmpFin:
+                        objSession?.Finish();
+                        objSessions.Remove(intSid);
+                        WriteSmp(SmpFin, intSid, 0, 0, new byte[0]);
                         break;
                 }
-                SendReply(objReply.ToArray());
             }
         }
         catch (IOException)
@@ -76,55 +99,238 @@ internal class TdsSession
         }
         finally
         {
-            _objConnection?.Dispose();
+            foreach (var objSession in objSessions.Values)
+            {
+                objSession.Finish();
+            }
             _objClient.Close();
         }
     }
 
-    #region Packets
-
+    /// <summary>
+    /// A whole TDS message outside SMP: its packets up to the one marked EOM
+    /// </summary>
     private bool ReadMessage(out byte byteType, out byte[] bytePayload)
     {
-        var objPayload = new MemoryStream();
-        var byteHeader = new byte[8];
+        var objPackets = new MemoryStream();
         byteType = 0;
-        do
+        bytePayload = null;
+        byte[] byteHeader;
+        while ((byteHeader = ReadExactly(8)) != null)
         {
-            if (!ReadExactly(byteHeader))
+            var byteData = ReadExactly(BinaryPrimitives.ReadUInt16BigEndian(byteHeader.AsSpan(2)) - 8);
+            if (byteData == null)
             {
-                bytePayload = null;
                 return false;
             }
-            byteType = byteHeader[0];
-            var byteData = new byte[BinaryPrimitives.ReadUInt16BigEndian(byteHeader.AsSpan(2)) - 8];
-            if (!ReadExactly(byteData))
+            if (TdsSession.TakeMessage(objPackets, byteHeader.Concat(byteData).ToArray(), out byteType, out bytePayload))
             {
-                bytePayload = null;
-                return false;
+                return true;
             }
-            objPayload.Write(byteData);
         }
-        while ((byteHeader[1] & 0x01) == 0);
-        bytePayload = objPayload.ToArray();
-        return true;
+        return false;
     }
 
-    private bool ReadExactly(byte[] byteBuffer)
+    private byte[] ReadExactly(int intLength)
     {
+        var byteBuffer = new byte[intLength];
         var intRead = 0;
-        while (intRead < byteBuffer.Length)
+        while (intRead < intLength)
         {
-            var intCount = _objStream.Read(byteBuffer, intRead, byteBuffer.Length - intRead);
+            var intCount = _objStream.Read(byteBuffer, intRead, intLength - intRead);
             if (intCount == 0)
             {
-                return false;
+                return null;
             }
             intRead += intCount;
         }
-        return true;
+        return byteBuffer;
     }
 
-    private void SendReply(byte[] byteReply)
+    public void Write(byte[] byteData)
+    {
+        lock (_lockWrite)
+        {
+            _objStream.Write(byteData);
+        }
+    }
+
+    public void WriteSmp(byte byteFlags, ushort intSid, uint intSeq, uint intWindow, byte[] byteData)
+    {
+        var byteHeader = new byte[16];
+        byteHeader[0] = 0x53;
+        byteHeader[1] = byteFlags;
+        BitConverter.GetBytes(intSid).CopyTo(byteHeader, 2);
+        BitConverter.GetBytes((uint)(16 + byteData.Length)).CopyTo(byteHeader, 4);
+        BitConverter.GetBytes(intSeq).CopyTo(byteHeader, 8);
+        BitConverter.GetBytes(intWindow).CopyTo(byteHeader, 12);
+        Write(byteHeader.Concat(byteData).ToArray());
+    }
+
+    /// <summary>
+    /// A MARS session: its TDS messages are handled in turn on its own thread; its answers go out as SMP DATA within the client's window
+    /// </summary>
+    private sealed class SmpSession
+    {
+        private readonly TdsConnection _objConnection;
+        private readonly ushort _intSid;
+        private readonly TdsSession _objTds;
+        private readonly MemoryStream _objPackets = new MemoryStream();
+        private readonly System.Collections.Concurrent.BlockingCollection<Tuple<byte, byte[]>> _objMessages = new System.Collections.Concurrent.BlockingCollection<Tuple<byte, byte[]>>();
+        private uint _intSent, _intReceived, _intClientWindow;
+
+        public SmpSession(TdsConnection objConnection, ushort intSid, uint intClientWindow)
+        {
+            _objConnection = objConnection;
+            _intSid = intSid;
+            _intClientWindow = intClientWindow;
+            _objTds = new TdsSession(objConnection);
+            new Thread(Work) { IsBackground = true }.Start();
+        }
+
+        public void Received(uint intSeq, uint intWindow, byte[] byteData)
+        {
+            lock (this)
+            {
+                _intReceived = intSeq;
+                Granted(intWindow);
+                _objPackets.Write(byteData);
+            }
+            byte byteType;
+            byte[] bytePayload;
+            if (TdsSession.TakeMessage(_objPackets, new byte[0], out byteType, out bytePayload))
+            {
+                _objMessages.Add(Tuple.Create(byteType, bytePayload));
+            }
+            _objConnection.WriteSmp(SmpAck, _intSid, _intSent, intSeq + SmpWindow, new byte[0]);
+        }
+
+        public void Granted(uint intWindow)
+        {
+            lock (this)
+            {
+                _intClientWindow = Math.Max(_intClientWindow, intWindow);
+                Monitor.PulseAll(this);
+            }
+        }
+
+        public void Finish()
+        {
+            _objMessages.CompleteAdding();
+        }
+
+        private void Work()
+        {
+            foreach (var objMessage in _objMessages.GetConsumingEnumerable())
+            {
+                foreach (var bytePacket in TdsSession.Packets(_objTds.Handle(objMessage.Item1, objMessage.Item2)))
+                {
+                    uint intSeq, intWindow;
+                    lock (this)
+                    {
+                        while (_intSent + 1 > _intClientWindow)
+                        {
+                            Monitor.Wait(this);
+                        }
+                        intSeq = ++_intSent;
+                        intWindow = _intReceived + SmpWindow;
+                    }
+                    _objConnection.WriteSmp(SmpData, _intSid, intSeq, intWindow, bytePacket);
+                }
+            }
+            _objTds.Dispose();
+        }
+    }
+}
+
+/// <summary>
+/// One TDS session: LOGIN7 and the RPC requests, each answered with its token stream
+/// </summary>
+internal class TdsSession : IDisposable
+{
+    private const byte TypeRpc = 0x03, TypeReply = 0x04, TypeAttention = 0x06, TypeLogin7 = 0x10;
+    private const ushort DoneMore = 0x01, DoneError = 0x02, DoneCount = 0x10, DoneAttention = 0x20;
+    private static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
+
+    private readonly TdsConnection _objTdsConnection;
+    private MySqlConnection _objConnection;
+
+    public TdsSession(TdsConnection objTdsConnection)
+    {
+        _objTdsConnection = objTdsConnection;
+    }
+
+    public string Database
+    {
+        get { return _objTdsConnection.Database; }
+    }
+
+    public byte[] Handle(byte byteType, byte[] bytePayload)
+    {
+        var objReply = new MemoryStream();
+        var objWriter = new BinaryWriter(objReply, Encoding.Unicode);
+        switch (byteType)
+        {
+            case TypeLogin7:
+                Login(bytePayload, objWriter);
+                break;
+            case TypeRpc:
+                Rpc(bytePayload, objWriter);
+                break;
+            case TypeAttention:
+                WriteDone(objWriter, 0xFD, DoneAttention, 0);
+                break;
+            default:
+                WriteDone(objWriter, 0xFD, 0, 0);
+                break;
+        }
+        return objReply.ToArray();
+    }
+
+    public void Dispose()
+    {
+        _objConnection?.Dispose();
+    }
+
+    #region Packets
+
+    /// <summary>
+    /// Adds the bytes to the packets received; when they hold a whole message (its last packet marked EOM) takes it out
+    /// </summary>
+    public static bool TakeMessage(MemoryStream objPackets, byte[] byteData, out byte byteType, out byte[] bytePayload)
+    {
+        objPackets.Write(byteData);
+        var byteBuffer = objPackets.ToArray();
+        var objPayload = new MemoryStream();
+        var intOffset = 0;
+        byteType = 0;
+        bytePayload = null;
+        while (byteBuffer.Length - intOffset >= 8)
+        {
+            var intLength = BinaryPrimitives.ReadUInt16BigEndian(byteBuffer.AsSpan(intOffset + 2));
+            if (byteBuffer.Length - intOffset < intLength)
+            {
+                return false;
+            }
+            byteType = byteBuffer[intOffset];
+            objPayload.Write(byteBuffer, intOffset + 8, intLength - 8);
+            var isLast = (byteBuffer[intOffset + 1] & 0x01) != 0;
+            intOffset += intLength;
+            if (isLast)
+            {
+                bytePayload = objPayload.ToArray();
+                objPackets.SetLength(0);
+                objPackets.Write(byteBuffer, intOffset, byteBuffer.Length - intOffset);
+                return true;
+            }
+        }
+        return false;
+    }
+
+    /// <summary>
+    /// The reply cut into TDS packets of at most 4096 bytes
+    /// </summary>
+    public static IEnumerable<byte[]> Packets(byte[] byteReply)
     {
         const int intMaxData = 4096 - 8;
         byte bytePacketId = 1;
@@ -132,14 +338,14 @@ internal class TdsSession
         do
         {
             var intLength = Math.Min(intMaxData, byteReply.Length - intOffset);
-            var byteHeader = new byte[8];
-            byteHeader[0] = TypeReply;
-            byteHeader[1] = (byte)(intOffset + intLength == byteReply.Length ? 0x01 : 0x00);
-            BinaryPrimitives.WriteUInt16BigEndian(byteHeader.AsSpan(2), (ushort)(intLength + 8));
-            byteHeader[6] = bytePacketId++;
-            _objStream.Write(byteHeader);
-            _objStream.Write(byteReply, intOffset, intLength);
+            var bytePacket = new byte[intLength + 8];
+            bytePacket[0] = TypeReply;
+            bytePacket[1] = (byte)(intOffset + intLength == byteReply.Length ? 0x01 : 0x00);
+            BinaryPrimitives.WriteUInt16BigEndian(bytePacket.AsSpan(2), (ushort)(intLength + 8));
+            bytePacket[6] = bytePacketId++;
+            Array.Copy(byteReply, intOffset, bytePacket, 8, intLength);
             intOffset += intLength;
+            yield return bytePacket;
         }
         while (intOffset < byteReply.Length);
     }
@@ -148,10 +354,24 @@ internal class TdsSession
 
     #region Prelogin and login
 
-    private static void WritePrelogin(BinaryWriter objWriter)
+    public static bool ClientAsksForMars(byte[] bytePayload)
     {
-        // VERSION 11.0, ENCRYPTION not supported, INSTOPT, THREADID (empty), MARS off
-        byte[][] arrValues = { new byte[] { 11, 0, 0, 0, 0, 0 }, new byte[] { 0x02 }, new byte[] { 0x00 }, new byte[0], new byte[] { 0x00 } };
+        for (var i = 0; bytePayload[i] != 0xFF; i += 5)
+        {
+            if (bytePayload[i] == 0x04)
+            {
+                return bytePayload[BinaryPrimitives.ReadUInt16BigEndian(bytePayload.AsSpan(i + 1))] == 1;
+            }
+        }
+        return false;
+    }
+
+    public static byte[] Prelogin(bool isMars)
+    {
+        // VERSION 11.0, ENCRYPTION not supported, INSTOPT, THREADID (empty), MARS as the client asks
+        var objReply = new MemoryStream();
+        var objWriter = new BinaryWriter(objReply);
+        byte[][] arrValues = { new byte[] { 11, 0, 0, 0, 0, 0 }, new byte[] { 0x02 }, new byte[] { 0x00 }, new byte[0], new byte[] { (byte)(isMars ? 1 : 0) } };
         var intOffset = arrValues.Length * 5 + 1;
         for (var i = 0; i < arrValues.Length; i++)
         {
@@ -165,13 +385,14 @@ internal class TdsSession
         {
             objWriter.Write(byteValue);
         }
+        return objReply.ToArray();
     }
 
     private void Login(byte[] bytePayload, BinaryWriter objWriter)
     {
         var strDatabase = Encoding.Unicode.GetString(bytePayload, BitConverter.ToUInt16(bytePayload, 68), BitConverter.ToUInt16(bytePayload, 70) * 2);
-        _objConnection = new MySqlConnection(_strMariaDb + ";Database=" + strDatabase);
-        _objConnection.Open();
+        _objTdsConnection.Database = strDatabase;
+        MariaDbConnection();
 
         WriteEnvChange(objWriter, 1, strDatabase);
         WriteEnvChange(objWriter, 4, "4096");
@@ -195,6 +416,16 @@ internal class TdsSession
         WriteDone(objWriter, 0xFD, 0, 0);
     }
 
+    private MySqlConnection MariaDbConnection()
+    {
+        if (_objConnection == null)
+        {
+            _objConnection = new MySqlConnection(_objTdsConnection.MariaDb + ";Database=" + _objTdsConnection.Database);
+            _objConnection.Open();
+        }
+        return _objConnection;
+    }
+
     private static void WriteEnvChange(BinaryWriter objWriter, byte byteType, string strValue)
     {
         objWriter.Write((byte)0xE3);
@@ -216,7 +447,7 @@ internal class TdsSession
         objReader.ReadUInt16();
         try
         {
-            using (var objCommand = new MySqlCommand(strProcedure, _objConnection) { CommandType = CommandType.StoredProcedure })
+            using (var objCommand = new MySqlCommand(strProcedure, MariaDbConnection()) { CommandType = CommandType.StoredProcedure })
             {
                 while (objReader.BaseStream.Position < objReader.BaseStream.Length)
                 {

@@ -170,6 +170,11 @@ namespace VeltaTor.Tests
         public sealed class PlainController : System.IDisposable
         {
             public readonly Socket Socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+
+            /// <summary>
+            /// How the next batch commands are answered ("" leaves one unanswered); the others are acknowledged with 1030
+            /// </summary>
+            public readonly ConcurrentQueue<string> BatchAnswers = new ConcurrentQueue<string>();
             private readonly StringBuilder _strReceived = new StringBuilder();
 
             public PlainController(string strIpAddress)
@@ -184,9 +189,15 @@ namespace VeltaTor.Tests
                     {
                         while ((intCount = Socket.Receive(byteBuffer)) > 0)
                         {
+                            var strData = Encoding.ASCII.GetString(byteBuffer, 0, intCount);
                             lock (_strReceived)
                             {
-                                _strReceived.Append(Encoding.ASCII.GetString(byteBuffer, 0, intCount));
+                                _strReceived.Append(strData);
+                            }
+                            if (strData.StartsWith("EXECUTEEXE"))
+                            {
+                                string strAnswer;
+                                Send(BatchAnswers.TryDequeue(out strAnswer) ? strAnswer : "1030;0010;");
                             }
                         }
                     }
@@ -209,8 +220,11 @@ namespace VeltaTor.Tests
 
             public void Send(string strMessage)
             {
-                Socket.Send(Encoding.ASCII.GetBytes(strMessage));
-                Thread.Sleep(100);
+                if (strMessage != "")
+                {
+                    Socket.Send(Encoding.ASCII.GetBytes(strMessage));
+                    Thread.Sleep(100);
+                }
             }
 
             public void Dispose()
