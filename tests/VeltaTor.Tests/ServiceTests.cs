@@ -28,15 +28,23 @@ namespace VeltaTor.Tests
         [Fact]
         public void ServiceStartsAndStopsUnderMonoService()
         {
+            Helpers.ResetDatabase();
             var intLogLength = ReadEdgeServiceLog().Length;
 
             Process.Start("bash", Path.Combine(Helpers.RepoRoot, "start.sh")).WaitForExit();
-            var strLog = WaitForEdgeServiceLog(intLogLength, "Listening at 127.0.0.1:9810");
+            string strLog;
+            try
+            {
+                strLog = WaitForEdgeServiceLog(intLogLength, "Listening at 127.0.0.1:9810");
+            }
+            finally
+            {
+                Helpers.WaitUntil(() => File.Exists(Path.Combine(BinFolder, "EdgeService.lock")));
+                Process.Start("sh", "-c \"kill $(cat " + Path.Combine(BinFolder, "EdgeService.lock") + ")\"").WaitForExit();
+            }
             Assert.Contains("All configurations fetched from Database", strLog);
             Assert.Contains("2 controllers loaded", strLog);
             Assert.Contains("Listening at 127.0.0.1:9810", strLog);
-
-            Process.Start("sh", "-c \"kill $(cat " + Path.Combine(BinFolder, "EdgeService.lock") + ")\"").WaitForExit();
             Assert.Contains("Service has stopped", WaitForEdgeServiceLog(intLogLength, "Service has stopped"));
         }
 

@@ -139,6 +139,7 @@ namespace VeltaTor.Tests
                     Assert.True(Helpers.WaitUntil(() => objBridgeMiriVel.ConfiguredLoggingLevel == 4));
                 });
             }
+            Helpers.ResetDatabase();
         }
 
         [Fact]
@@ -148,6 +149,7 @@ namespace VeltaTor.Tests
             new VelocityToEdge.VelocityToEdge().SetDebugLogLevel("3");
 
             Assert.Equal("3", Helpers.Query("SELECT EC_DebugLoggingLevel FROM Edge_Configurations"));
+            Helpers.ResetDatabase();
         }
 
         [Fact]
