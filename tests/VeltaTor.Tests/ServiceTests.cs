@@ -39,13 +39,20 @@ namespace VeltaTor.Tests
             }
             finally
             {
+                // as the service control manager stops it: SIGTERM to mono-service once its start has returned
+                var strStop = "-c \"kill $(cat " + Path.Combine(BinFolder, "EdgeService.lock") + ")\"";
                 Helpers.WaitUntil(() => File.Exists(Path.Combine(BinFolder, "EdgeService.lock")));
-                Process.Start("sh", "-c \"kill $(cat " + Path.Combine(BinFolder, "EdgeService.lock") + ")\"").WaitForExit();
+                Thread.Sleep(3000);
+                for (var i = 0; i < 10 && !ReadEdgeServiceLog().Substring(intLogLength).Contains("Service has stopped"); i++)
+                {
+                    Process.Start("sh", strStop).WaitForExit();
+                    Thread.Sleep(1000);
+                }
             }
             Assert.Contains("All configurations fetched from Database", strLog);
             Assert.Contains("2 controllers loaded", strLog);
             Assert.Contains("Listening at 127.0.0.1:9810", strLog);
-            Assert.Contains("Service has stopped", WaitForEdgeServiceLog(intLogLength, "Service has stopped"));
+            Assert.Contains("Service has stopped", ReadEdgeServiceLog().Substring(intLogLength));
         }
 
         [Theory]
