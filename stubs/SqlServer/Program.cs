@@ -194,11 +194,10 @@ internal class TdsConnection
             {
                 _intReceived = intSeq;
                 Granted(intWindow);
-                _objPackets.Write(byteData);
             }
             byte byteType;
             byte[] bytePayload;
-            if (TdsSession.TakeMessage(_objPackets, new byte[0], out byteType, out bytePayload))
+            if (TdsSession.TakeMessage(_objPackets, byteData, out byteType, out bytePayload))
             {
                 _objMessages.Add(Tuple.Create(byteType, bytePayload));
             }
