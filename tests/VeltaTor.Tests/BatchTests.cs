@@ -64,7 +64,7 @@ namespace VeltaTor.Tests
                 Submit(objConnected, "2");
 
                 Assert.Equal("Incomplete", WaitForBatchStatus("2"));
-                objConnected.SdServer.WaitFor("No download required for credential 1003");
+                objConnected.SdServer.WaitFor("No download required in batch 2.23");
                 Assert.Contains("0024;0063;1002;67890;0;2026/01/01-00:00:00;2036/01/01-00:00:00;", objConnected.Controller.Received);
                 Assert.Contains("0022;0022;0;1;12345;0;", objConnected.Controller.Received);
                 Assert.Equal("1002 67890 2 1", Helpers.Query("SELECT CONCAT_WS(' ', ECI_UniqueId, ECI_MatchCode, ECI_IDF, ECI_Downloaded) FROM Edge_CredentialsInfo WHERE ECI_CredentialID = 1002"));

@@ -121,7 +121,7 @@ namespace VeltaTor.Tests
         }
 
         [Fact]
-        public void SubmittedBatchIsProcessedAndItsConfigurationReloaded()
+        public void SubmittedBatchesRaiseTypedEventsAndTheConfigurationIsReloaded()
         {
             Helpers.ResetDatabase();
             using (var objService = new Helpers.RunningService())
@@ -137,6 +137,10 @@ namespace VeltaTor.Tests
                     Assert.True(Helpers.WaitUntil(() => Helpers.Query("SELECT EBM_Status FROM Edge_BatchMaster WHERE EBM_BatchID = 5") == "Complete"));
                     var objBridgeMiriVel = (MiriVel)typeof(VelocityToEdge.VelocityToEdge).GetField("_objMiriVel", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(objBridge);
                     Assert.True(Helpers.WaitUntil(() => objBridgeMiriVel.ConfiguredLoggingLevel == 4));
+
+                    objBridge.SubmitBatch("2");
+
+                    Assert.Equal("Commands queued to add or modify credential 1002", WaitForRaised("UserTransactions", 85101).Message);
                 });
             }
             Helpers.ResetDatabase();
