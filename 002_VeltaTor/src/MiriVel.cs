@@ -489,7 +489,7 @@ namespace VeltaTor
                 try
                 {
                     _tmrCheckHereIAm.Enabled = false;
-                    _objMiriVel.ConnectedControllers.ForEach(CheckControllerList);
+                    _objMiriVel.ConnectedControllers.ToList().ForEach(CheckControllerList);
                     _tmrCheckHereIAm.Enabled = true;
 
                 }
@@ -677,9 +677,9 @@ namespace VeltaTor
                     if (dtConfigurations.Rows.Count > 0)
                     {
                         TorvodorEdgeserviceIpAddress = dtConfigurations.Rows[0]["EC_TorvodorEdgeServiceIPAddress"].ToString();
-                        TorvodorEdgeCommunicationPort = Convert.ToInt16(dtConfigurations.Rows[0]["EC_TorvodorEdgeServiceCommunicationPort"]);
+                        TorvodorEdgeCommunicationPort = Convert.ToInt32(dtConfigurations.Rows[0]["EC_TorvodorEdgeServiceCommunicationPort"]);
                         RetryConnectionWaitSeconds = Convert.ToInt32(dtConfigurations.Rows[0]["EC_RetryConnectionLoopMilliSeconds"]);
-                        SdServerCommunicationPort = Convert.ToInt16(dtConfigurations.Rows[0]["EC_SDServerCommunicationPort"]);
+                        SdServerCommunicationPort = Convert.ToInt32(dtConfigurations.Rows[0]["EC_SDServerCommunicationPort"]);
                         ConfiguredLoggingLevel = Convert.ToInt16(dtConfigurations.Rows[0]["EC_DebugLoggingLevel"]);
                         ControllerResponseLoopMilliseconds = Convert.ToInt32(dtConfigurations.Rows[0]["EC_ControllerResponseLoopMilliSeconds"]);
                         ControllerResponseWaitMilliseconds = Convert.ToInt32(dtConfigurations.Rows[0]["EC_ControllerResponseWaitMilliSeconds"]);
@@ -696,7 +696,7 @@ namespace VeltaTor
                         EventLogSourceName = dtConfigurations.Rows[0]["EC_EventLogSourceName"].ToString();
                         HereIAmCheckFrequency = Convert.ToInt32(dtConfigurations.Rows[0]["EC_TolerateHereIAmCount"]);
                         BatchExecutionDelaySeconds = Convert.ToInt32(dtConfigurations.Rows[0]["EC_BatchExecutionDelaySeconds"]);
-                        ContactControllerPort = Convert.ToInt16(dtConfigurations.Rows[0]["EC_ContactControllerPort"]);
+                        ContactControllerPort = Convert.ToInt32(dtConfigurations.Rows[0]["EC_ContactControllerPort"]);
                         var ipV6Mode = GetRegistryValue("IPV6mode", "SDServer");
                         IsIPV6Enabled = ipV6Mode == "1" ? true : false;
                         MachineName = GetRegistryValue("RemoteIP", "SDServer");
@@ -774,6 +774,7 @@ namespace VeltaTor
         {
             Task.Factory.StartNew(() =>
             {
+                Socket sender = null;
                 try
                 {
                     var hostEntry = Dns.GetHostAddresses(strIpAddress);
@@ -781,7 +782,7 @@ namespace VeltaTor
                     var endPoint = new IPEndPoint(address, ContactControllerPort);
                     WriteLogFile("", "Contacting Controller - " + strControllerId + " IP: " + address + " Port: " + ContactControllerPort, DebugLevel.Low, ConfiguredLoggingLevel);
                     //Create a socket, Specify the type AF_INET for internet protocol version 4 (IPv4)
-                    var sender = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                    sender = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                     sender.Connect(endPoint);
                     if (sender.Connected)
                     {
@@ -797,6 +798,10 @@ namespace VeltaTor
                 }
                 catch
                 {
+                    if (sender != null)
+                    {
+                        sender.Dispose();
+                    }
                     WriteLogFile("", "Contact Controller failed for " + strControllerId, DebugLevel.Low, ConfiguredLoggingLevel);
                 }
             });
@@ -1000,6 +1005,7 @@ namespace VeltaTor
                         EventLog.WriteEntry(EventLogSourceName, "WriteLog has failed unexpectedly with error: " + ex, EventLogEntryType.Error);
                     }
                     waitHandle.Set();
+                    waitHandle.Dispose();
                 }
             }
             catch (Exception ex)
@@ -1396,6 +1402,10 @@ namespace VeltaTor
                 {
                     client.EndSend(ar);
                 }
+            }
+            catch (SocketException)
+            {
+                boolReconnectSDServer = true;
             }
             catch (Exception)
             {

@@ -63,6 +63,15 @@ namespace VeltaTor.Tests
                 Assert.Equal("85041", objSdServer.WaitFor("Controller Front Door is offline")[1]);
                 Assert.DoesNotContain("1", objMiriVel.ConnectedControllers);
                 Assert.True(Helpers.WaitUntil(() => intContacts == 2));
+
+                // the check goes on after a controller was dropped from the list it iterates
+                objMiriVel.ControllerPropertiesList["2"] = new MiriVel.ControllerProperties
+                {
+                    ControllerName = "Back Door", ControllerAddress = "1.1.2", IpAddress = "127.0.0.3", HereIAmInterval = 1,
+                    TolerateHereIAmCount = 1, ContactControllerLimit = 0, LastMessageReceivedTime = DateTime.Now.AddHours(-1)
+                };
+                objMiriVel.ConnectedControllers.Add("2");
+                objSdServer.WaitFor("Controller Back Door is offline");
             }
             objContacts.Stop();
         }
