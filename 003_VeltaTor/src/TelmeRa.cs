@@ -88,7 +88,7 @@ namespace VeltaTor
                 using (var dataSet = new DataSet())
                 {
                     dataAdapter.Fill(dataSet);
-                    return dataSet.Tables[0];
+                    return dataSet.Tables.Count > 0 ? dataSet.Tables[0] : new DataTable();
                 }
             }
         }
@@ -118,7 +118,7 @@ namespace VeltaTor
                     }
                     result = comm.ExecuteScalar();
                 }
-                return result.ToString();
+                return Convert.ToString(result);
             }
             catch (Exception ex)
             {

@@ -54,6 +54,7 @@ namespace VeltaTor.Tests
             var ex = Assert.Throws<SqlException>(() => objDataAccessLayer.ExecuteNonQueryByCommand("Edge_SP_NoSuchProcedure"));
             Assert.Contains("Edge_SP_NoSuchProcedure", ex.Message);
             Assert.Equal(0, objDataAccessLayer.GetDataSetByCommand("Edge_SP_GetControllerDetails", new List<Array> { new[] { "@iControllerID", "Int", "99" } }).Rows.Count);
+            Assert.Equal("", objDataAccessLayer.GetExecuteNonQueryByCommand("Edge_SP_GetControllerDetails", new List<Array> { new[] { "@iControllerID", "Int", "99" } }));
         }
     }
 }
