@@ -22,6 +22,7 @@ namespace VelocityToEdge
 
         private Socket _socketMain;
         private Socket _socketSender;
+        private readonly List<Socket> _lstWorkerSockets = new List<Socket>();
         private AsyncCallback _asynchDataTransferCallBack;
         private TelmeRa _objDataAccessLayer;
 
@@ -147,9 +148,19 @@ namespace VelocityToEdge
                 {
                     _socketMain.Dispose();
                 }
+                if (_socketSender != null)
+                {
+                    _socketSender.Dispose();
+                }
+                lock (_lstWorkerSockets)
+                {
+                    _lstWorkerSockets.ForEach(x => x.Close());
+                    _lstWorkerSockets.Clear();
+                }
             }
-            catch
+            catch (Exception objException)
             {
+                _objMiriVel.WriteLogFile(_objMiriVel.EdgeandSDService, " Exception:" + objException, MiriVel.DebugLevel.Level5, _objMiriVel.ConfiguredLoggingLevel);
             }
         }
 
@@ -218,6 +229,7 @@ namespace VelocityToEdge
                 if (_socketSender != null)
                 {
                     _socketSender.Dispose();
+                    _socketSender = null;
                 }
 
                 IPAddress ipAddress = null;
@@ -245,9 +257,9 @@ namespace VelocityToEdge
                     IPEndPoint endPoint = new IPEndPoint(ipAddress, _objMiriVel.TorvodorEdgeCommunicationPort);
 
                     _socketSender.Connect(endPoint);
-                }
 
-                _objMiriVel.WriteLogFile(_objMiriVel.EdgeandSDService, "Connected with TorvodorSocketServer", MiriVel.DebugLevel.Level1, _objMiriVel.ConfiguredLoggingLevel);
+                    _objMiriVel.WriteLogFile(_objMiriVel.EdgeandSDService, "Connected with TorvodorSocketServer", MiriVel.DebugLevel.Level1, _objMiriVel.ConfiguredLoggingLevel);
+                }
             }
             catch (Exception objException)
             {
@@ -270,6 +282,11 @@ namespace VelocityToEdge
             try
             {
                 Socket socketWorker = _socketMain.EndAccept(asyn);
+                lock (_lstWorkerSockets)
+                {
+                    _lstWorkerSockets.RemoveAll(x => !x.Connected);
+                    _lstWorkerSockets.Add(socketWorker);
+                }
 
                 WaitForData(socketWorker);
 
@@ -357,7 +374,18 @@ namespace VelocityToEdge
                     return;
                 }
 
-                var eventData = Encoding.ASCII.GetString(listenerSdSocket.DataBuffer).TrimEnd();
+                // Each message is padded to the whole buffer and may arrive in several reads
+                while (intReceivedBytes < listenerSdSocket.DataBuffer.Length)
+                {
+                    var intCount = listenerSdSocket.Socket.Receive(listenerSdSocket.DataBuffer, intReceivedBytes, listenerSdSocket.DataBuffer.Length - intReceivedBytes, SocketFlags.None);
+                    if (intCount <= 0)
+                    {
+                        break;
+                    }
+                    intReceivedBytes += intCount;
+                }
+
+                var eventData = Encoding.ASCII.GetString(listenerSdSocket.DataBuffer, 0, intReceivedBytes).TrimEnd();
 
                 eventData = _objMiriVel.DecryptMessage(eventData);
 
@@ -367,22 +395,22 @@ namespace VelocityToEdge
 
                 _boolEdgeServiceStopped = false;
 
-                if (commands[1] == "85026")
+                if (commands.Length > 1 && commands[1] == "85026")
                 {
                     SendCommandtoTorvodorEdgeService("Accepted");
                 }
 
-                if (commands[1] == "85055")
+                if (commands.Length > 1 && commands[1] == "85055")
                 {
                     _boolEdgeServiceStopped = true;
                 }
 
-                if (commands[1] == "85119")
+                if (commands.Length > 1 && commands[1] == "85119")
                 {
                     _objMiriVel.GetConfigurations(_objDataAccessLayer);
                 }
 
-                if (commands.Length > 1)
+                if (commands.Length > 2)
                 {
                     var messageType = commands[2];
 
@@ -409,7 +437,7 @@ namespace VelocityToEdge
                                                                 Visibility = _dicVisibilityEnums[commands[14]]
                                                             };
 
-                            UserTransactionsEvent(objEventArguments);
+                            UserTransactionsEvent?.Invoke(objEventArguments);
 
                             break;
                         }
@@ -439,7 +467,7 @@ namespace VelocityToEdge
                                                             Visibility = _dicVisibilityEnums[commands[19]]
                                                         };
 
-                            IdentificationTasksEvent(objEventArguments);
+                            IdentificationTasksEvent?.Invoke(objEventArguments);
 
                             break;
                         }
@@ -468,7 +496,7 @@ namespace VelocityToEdge
                                                             Visibility = _dicVisibilityEnums[commands[18]]
                                                         };
 
-                            AccessTasksEvent(objEventArguments);
+                            AccessTasksEvent?.Invoke(objEventArguments);
                             break;
                         }
                         case "EventLogger":
@@ -488,7 +516,7 @@ namespace VelocityToEdge
                                                             Visibility = _dicVisibilityEnums[commands[20]]
                                                         };
 
-                            EventLoggerTasksEvent(objEventArguments);
+                            EventLoggerTasksEvent?.Invoke(objEventArguments);
                             break;
                         }
                         case "Monitor":
@@ -512,7 +540,7 @@ namespace VelocityToEdge
                                                             Visibility = _dicVisibilityEnums[commands[14]]
                                                         };
 
-                            MonitorTasksEvent(objEventArguments);
+                            MonitorTasksEvent?.Invoke(objEventArguments);
                             break;
                         }
                         case "StartTask":
@@ -533,7 +561,7 @@ namespace VelocityToEdge
                                                             Visibility = _dicVisibilityEnums[commands[11]]
                                                         };
 
-                            StartTaskEvent(objEventArguments);
+                            StartTaskEvent?.Invoke(objEventArguments);
                             break;
                         }
                         case "rs485":
@@ -555,7 +583,7 @@ namespace VelocityToEdge
                                                             Visibility = _dicVisibilityEnums[commands[12]]
                                                         };
 
-                            RS485TaskEvent(objEventArguments);
+                            RS485TaskEvent?.Invoke(objEventArguments);
                             break;
                         }
                         case "IOLinkerTasks":
@@ -580,7 +608,7 @@ namespace VelocityToEdge
                                                             Visibility = _dicVisibilityEnums[commands[18]]
                                                         };
 
-                            IOLinkerTasksEvent(objEventArguments);
+                            IOLinkerTasksEvent?.Invoke(objEventArguments);
                             break;
                         }
                         case "MomentaryCommand":
@@ -601,7 +629,7 @@ namespace VelocityToEdge
                                                             Visibility = _dicVisibilityEnums[commands[11]]
                                                         };
 
-                            MomentaryCommandsEvent(objEventArguments);
+                            MomentaryCommandsEvent?.Invoke(objEventArguments);
                             break;
                         }
                         case "Unhandled Exceptions":
@@ -626,7 +654,7 @@ namespace VelocityToEdge
                                                             Visibility = _dicVisibilityEnums[commands[14]]
                                                         };
 
-                            UnhandledExceptionsEvent(objEventArguments);
+                            UnhandledExceptionsEvent?.Invoke(objEventArguments);
                             break;
                         }
                         case "Handled Exceptions":
@@ -651,7 +679,7 @@ namespace VelocityToEdge
                                                             Visibility = _dicVisibilityEnums[commands[14]]
                                                         };
 
-                            HandledExceptionsEvent(objEventArguments);
+                            HandledExceptionsEvent?.Invoke(objEventArguments);
                             break;
                         }
                         default:
@@ -674,7 +702,7 @@ namespace VelocityToEdge
                                                     Message = commands[0]
                                                 };
 
-                    HandledExceptionsEvent(objEventArguments);
+                    HandledExceptionsEvent?.Invoke(objEventArguments);
                 }
             }
             catch (SocketException objException)
@@ -693,6 +721,9 @@ namespace VelocityToEdge
 
                     _boolEdgeServiceStopped = true;
                 }
+
+                listenerSdSocket.Socket.Close();
+                return;
             }
             catch (Exception objException)
             {
@@ -735,10 +766,12 @@ namespace VelocityToEdge
             catch (SocketException eSocket)
             {
                 var strEdgeException = eSocket.ToString();
-                if (strEdgeException.Contains("An existing connection was forcibly closed by the remote host"))
+                if (eSocket.SocketErrorCode == SocketError.ConnectionReset)
                 {
                     OpenHirchEdgeSocketServiceConnection();
                 }
+
+                RaiseUnhandledExceptionEvent(strEdgeException, "Sending Command to Velocity Edge Server");
             }
             catch (Exception objException)
             {
@@ -746,7 +779,7 @@ namespace VelocityToEdge
             }
         }
 
-        private static void SendCallback(IAsyncResult ar)
+        private void SendCallback(IAsyncResult ar)
         {
             try
             {
@@ -757,8 +790,9 @@ namespace VelocityToEdge
                     socketSender.EndSend(ar);
                 }
             }
-            catch
+            catch (Exception objException)
             {
+                _objMiriVel.WriteLogFile(_objMiriVel.EdgeandSDService, "Sending command to Velocity Edge Server failed. Exception:" + objException, MiriVel.DebugLevel.Level5, _objMiriVel.ConfiguredLoggingLevel);
             }
         }
 

@@ -4,6 +4,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
+using System.Threading;
 using Xunit;
 
 namespace VeltaTor.Tests
@@ -118,6 +120,26 @@ namespace VeltaTor.Tests
                     }
                 });
             }
+        }
+
+        [Fact]
+        public void AMessageWithoutFieldsOrInSeveralReadsIsRaised()
+        {
+            WithListeningBridge(objBridge =>
+            {
+                using (var objService = new TcpClient("127.0.0.1", 9811))
+                {
+                    var objMiriVel = Helpers.NewMiriVel();
+                    objService.Client.Send(Encoding.ASCII.GetBytes(objMiriVel.EncryptMessage("Edge service message").PadRight(1000, ' ')));
+                    Assert.True(Helpers.WaitUntil(() => _lstRaised.Any(x => x.Item1 == "HandledExceptions" && x.Item2.Message == "Edge service message")));
+
+                    var byteMessage = Encoding.ASCII.GetBytes(objMiriVel.EncryptMessage("Split event,99900,Handled Exceptions,2026-12-11 10:00:00,1.1.1,False,1,1,Front Door,,,,,Test,1").PadRight(1000, ' '));
+                    objService.Client.Send(byteMessage, 0, 500, SocketFlags.None);
+                    Thread.Sleep(300);
+                    objService.Client.Send(byteMessage, 500, 500, SocketFlags.None);
+                    Assert.Equal("Split event", WaitForRaised("HandledExceptions", 99900).Message);
+                }
+            });
         }
 
         [Fact]
