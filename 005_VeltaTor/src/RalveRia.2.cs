@@ -570,7 +570,7 @@ namespace VeltaTor
                                                             _lstEventParameters.Add("");
                                                             _objMiriVel.NotifySdServer(null, 149, _lstEventParameters);
 
-                                                            return;
+                                                            break;
                                                         }
                                                 }
                                             }
@@ -632,7 +632,7 @@ namespace VeltaTor
                                                         _lstEventParameters.Add("");
                                                         _objMiriVel.NotifySdServer(null, 149, _lstEventParameters);
 
-                                                        return;
+                                                        break;
                                                     }
                                             }
                                             break;
@@ -661,7 +661,7 @@ namespace VeltaTor
                                                     _lstEventParameters.Add("");
                                                     _objMiriVel.NotifySdServer(null, 149, _lstEventParameters);
 
-                                                    return;
+                                                    break;
                                             }
                                             break;
                                         default:

@@ -17,7 +17,7 @@ namespace VeltaTor
         {
             int result;
 
-            if (int.TryParse(strReceivedData.Substring(5, 4), out result))
+            if (strReceivedData.Length >= 9 && int.TryParse(strReceivedData.Substring(5, 4), out result) && result <= strReceivedData.Length)
             {
                 int actualStringLength = Convert.ToInt32(strReceivedData.Substring(5, 4));
                 strReceivedData = strReceivedData.Substring(0, actualStringLength);

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
 using System.Net.Sockets;
+using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Diagnostics;
 
@@ -101,13 +103,13 @@ namespace VeltaTor
                                         {
                                             _objMiriVel.WriteLogFile(strControllerId, "Executing Commands for Batch Item(" + strBatchItemId + ")", MiriVel.DebugLevel.Normal, _objMiriVel.ConfiguredLoggingLevel);
                                             // Generate List of EXECUTEEXE and RENAMEFILE commands from CommandQueue table for given batch item and controller
-                                            _lstDbParameters = new List<Array>
+                                            var lstDbParameters = new List<Array>
                                             {
                                                 new[] {"@iBatchItemID", "Int", strBatchItemId},
                                                 new[] {"@iControllerID", "Int", strControllerId}
                                             };
 
-                                            using (var commandDataTable = _objDataAccessLayer.GetDataSetByCommand("Edge_SP_GetDistinctCommandsForController", _lstDbParameters))
+                                            using (var commandDataTable = _objDataAccessLayer.GetDataSetByCommand("Edge_SP_GetDistinctCommandsForController", lstDbParameters))
                                             {
                                                 if (commandDataTable.Rows.Count == 0)
                                                 {
@@ -118,19 +120,19 @@ namespace VeltaTor
                                                 // for each command in the list
                                                 foreach (DataRow drCommand in commandDataTable.Rows)
                                                 {
-                                                    intCommandsExecuted++;
+                                                    Interlocked.Increment(ref intCommandsExecuted);
 
                                                     string strCommand = "";
                                                     // get the command string
                                                     string strQueueState = drCommand["CQ_CommandType"].ToString();
 
                                                     // get the command type
-                                                    _lstDbParameters = new List<Array>
+                                                    lstDbParameters = new List<Array>
                                                     {
                                                         new[] {"@sCommandType", "Int", strQueueState}
                                                     };
 
-                                                    using (var commandType = _objDataAccessLayer.GetDataSetByCommand("Edge_SP_GetCommandType", _lstDbParameters))
+                                                    using (var commandType = _objDataAccessLayer.GetDataSetByCommand("Edge_SP_GetCommandType", lstDbParameters))
                                                     {
                                                         if (commandType.Rows.Count > 0)
                                                         {
@@ -200,30 +202,30 @@ namespace VeltaTor
                                                                 //check if timeout; return failed, else return success and update database appropriately
                                                                 if (strResult.Contains("TIMEOUT"))
                                                                 {
-                                                                    _lstEventParameters = new List<string> { strControllerId, "", "", "", strCommandType + " Response for BatchItemID " + strBatchItemId + " is not received", "\\\\" + _objMiriVel.LogFolderName + "\\" + _objMiriVel.EdgeandSDService + "\\" };
-                                                                    _objMiriVel.NotifySdServer(null, 123, _lstEventParameters);
+                                                                    var lstEventParameters = new List<string> { strControllerId, "", "", "", strCommandType + " Response for BatchItemID " + strBatchItemId + " is not received", "\\\\" + _objMiriVel.LogFolderName + "\\" + _objMiriVel.EdgeandSDService + "\\" };
+                                                                    _objMiriVel.NotifySdServer(null, 123, lstEventParameters);
                                                                     _objMiriVel.ControllerPropertiesList[strControllerId].CurrentSocket = null;
                                                                     _objMiriVel.ConnectedControllers.Remove(strControllerId);
-                                                                    intCommandsFailed++;
+                                                                    Interlocked.Increment(ref intCommandsFailed);
                                                                     break;
                                                                 }
 
                                                                 if (strResult.Contains("SUCCESSFUL"))
                                                                 {
-                                                                    intCommandsPassed++;
+                                                                    Interlocked.Increment(ref intCommandsPassed);
                                                                 }
                                                                 else
                                                                 {
-                                                                    intCommandsFailed++;
+                                                                    Interlocked.Increment(ref intCommandsFailed);
                                                                 }
                                                             }
                                                             catch (Exception ex)
                                                             {
                                                                 _objMiriVel.WriteLogFile(strControllerId, string.Format("UnhandledException - Sending and receiving response from Controller for the Command ({0}) failed with error: {1}", strCommand, ex), MiriVel.DebugLevel.Error, _objMiriVel.ConfiguredLoggingLevel);
-                                                                _lstEventParameters = new List<string> { strControllerId, "", "", "", "Send and receive " + strCommandType + "command for batch item (" + strBatchItemId + ")", "\\\\" + _objMiriVel.LogFolderName + "\\" + _objMiriVel.EdgeandController + _ControllerAddress + ")\\" };
-                                                                _objMiriVel.NotifySdServer(null, 118, _lstEventParameters);
+                                                                var lstEventParameters = new List<string> { strControllerId, "", "", "", "Send and receive " + strCommandType + "command for batch item (" + strBatchItemId + ")", "\\\\" + _objMiriVel.LogFolderName + "\\" + _objMiriVel.EdgeandController + _ControllerAddress + ")\\" };
+                                                                _objMiriVel.NotifySdServer(null, 118, lstEventParameters);
                                                                 _objMiriVel.ConnectedControllers.Remove(strControllerId);
-                                                                intCommandsFailed++;
+                                                                Interlocked.Increment(ref intCommandsFailed);
                                                             }
                                                         }
                                                     }
@@ -284,7 +286,7 @@ namespace VeltaTor
                             var strulist = _objMiriVel.ControllerBatchExecutionPropertiesList[strControllerId].PassedCommands;
                             _objMiriVel.ControllerBatchExecutionPropertiesList[strControllerId].CommandId = null;
 
-                            if ((strulist != null) && (!strulist.ToString().Contains(strCommandId)))
+                            if ((strulist != null) && (!strulist.ToString().Split(',').Contains(strCommandId)))
                             {
                                 strulist.Append("," + strCommandId);
                                 _objMiriVel.ControllerBatchExecutionPropertiesList[strControllerId].PassedCommands = strulist;
@@ -304,7 +306,7 @@ namespace VeltaTor
                             var strulist = _objMiriVel.ControllerBatchExecutionPropertiesList[strControllerId].FailedCommands;
                             _objMiriVel.ControllerBatchExecutionPropertiesList[strControllerId].CommandId = null;
 
-                            if (!strulist.ToString().Contains(strCommandId))
+                            if (!strulist.ToString().Split(',').Contains(strCommandId))
                             {
                                 strulist.Append("," + strCommandId);
                                 _objMiriVel.ControllerBatchExecutionPropertiesList[strControllerId].FailedCommands = strulist;
@@ -456,11 +458,16 @@ namespace VeltaTor
         /// </summary>
         private void SendEncodedCallback(IAsyncResult ar)
         {
+            var socketSender = ar.AsyncState as Socket;
             try
             {
-                var socketSender = ar.AsyncState as Socket;
                 // Complete sending the data to the remote device.
                 if (socketSender != null) socketSender.EndSend(ar);
+            }
+            catch (SocketException se)
+            {
+                socketSender.Close();
+                _objMiriVel.WriteLogFile("0", String.Format("SocketException - Sending to controller has failed with error: {0}. Socket connection closed by EdgeService", se), MiriVel.DebugLevel.Error, _objMiriVel.ConfiguredLoggingLevel);
             }
             catch
             {

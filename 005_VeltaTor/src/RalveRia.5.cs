@@ -318,7 +318,7 @@ namespace VeltaTor
                                     _lstEventParameters = new List<string>();
                                     _lstEventParameters.Add("");
                                     _lstEventParameters.Add("");
-                                    _lstEventParameters.Add(_objMiriVel.CurrentBatchId);
+                                    _lstEventParameters.Add(_objMiriVel.CurrentBatchItemId);
                                     _lstEventParameters.Add("");
                                     _lstEventParameters.Add("");
                                     _lstEventParameters.Add("");
@@ -593,6 +593,7 @@ namespace VeltaTor
                                         _objMiriVel.EdgeandSDService + @"\");
 
                 _objMiriVel.NotifySdServer(null, 125, _lstEventParameters);
+                throw;
             }
 
             return "";

@@ -252,7 +252,7 @@ namespace VeltaTor
                 _lstEventParameters = new List<string> { "", "", _objMiriVel.CurrentBatchId + "." + _objMiriVel.CurrentBatchItemId, "", "ProcessBatch", "\\\\" + _objMiriVel.LogFolderName + "\\" + _objMiriVel.EdgeandSDService + "\\" };
                 _objMiriVel.NotifySdServer(null, 125, _lstEventParameters);
             }
-            return true;
+            return false;
         }
 
         /// <summary>
@@ -384,8 +384,8 @@ namespace VeltaTor
                         }
 
                         var receivedDataFullBytes = DecryptFile(chBuffer, _byteEncryptionKey, intNumberOfBytesReceived);
-                        var receivedDataFullactualBytes = new byte[intNumberOfBytesReceived - 10];
-                        for (int j = 0; j < (intNumberOfBytesReceived - 10); j++)
+                        var receivedDataFullactualBytes = new byte[receivedDataFullBytes.Length - 10];
+                        for (int j = 0; j < (receivedDataFullBytes.Length - 10); j++)
                         {
                             receivedDataFullactualBytes[j] = receivedDataFullBytes[j + 10];
                             k++;
@@ -411,8 +411,9 @@ namespace VeltaTor
                     {
                         if (!(String.IsNullOrEmpty(strFileName)))
                         {
-                            var receivedData = strReceivedData.Split(';').GetValue(2);
+                            var receivedData = strReceivedData.Split(new[] { ';' }, 3).GetValue(2);
                             var str = receivedData.ToString();
+                            str = str.EndsWith(";") ? str.Substring(0, str.Length - 1) : str;
                             var strDestinationFilePath = _objMiriVel.LocalFileGenerationPath + "//" +
                                                          _objMiriVel.WorkingFolder + "//" + strControllerId;
 
@@ -539,15 +540,33 @@ namespace VeltaTor
                 var boolIsDaylight = Convert.ToBoolean(rowTimezone[0]["ETZ_DaylightApplicable"]);
                 if ((boolIsDaylight) && timeZoneInfo != null)
                 {
-                    DateTime dtDayLightTimeStart = timeZoneInfo.GetAdjustmentRules()[0].DateStart;
-                    DateTime dtDayLightTimeEnd = timeZoneInfo.GetAdjustmentRules()[0].DateEnd;
+                    // This year's daylight saving transitions, each at the local time in force until it: the start in standard time, the end in daylight time
+                    DateTime dtDayLightTimeStart = DateTime.MinValue;
+                    DateTime dtDayLightTimeEnd = DateTime.MinValue;
+                    for (var dtUtc = new DateTime(DateTime.UtcNow.Year, 1, 1, 1, 0, 0, DateTimeKind.Utc); dtUtc.Year == DateTime.UtcNow.Year; dtUtc = dtUtc.AddHours(1))
+                    {
+                        var boolWasDaylight = timeZoneInfo.IsDaylightSavingTime(dtUtc.AddHours(-1));
+                        if (timeZoneInfo.IsDaylightSavingTime(dtUtc) != boolWasDaylight)
+                        {
+                            var dtLocal = dtUtc + timeZoneInfo.GetUtcOffset(dtUtc.AddHours(-1));
+                            if (boolWasDaylight)
+                            {
+                                dtDayLightTimeEnd = dtLocal;
+                            }
+                            else
+                            {
+                                dtDayLightTimeStart = dtLocal;
+                            }
+                        }
+                    }
 
-                    var startWeekNumberOfMonth = _objMiriVel.GetWeekNumberOfMonth(dtDayLightTimeStart);
-                    var endWeekNumberOfMonth = _objMiriVel.GetWeekNumberOfMonth(dtDayLightTimeEnd);
+                    // The occurrence of the weekday in the month, 5 for the last
+                    var startWeekNumberOfMonth = dtDayLightTimeStart.Day + 7 > DateTime.DaysInMonth(dtDayLightTimeStart.Year, dtDayLightTimeStart.Month) ? 5 : (dtDayLightTimeStart.Day + 6) / 7;
+                    var endWeekNumberOfMonth = dtDayLightTimeEnd.Day + 7 > DateTime.DaysInMonth(dtDayLightTimeEnd.Year, dtDayLightTimeEnd.Month) ? 5 : (dtDayLightTimeEnd.Day + 6) / 7;
 
                     strTimeZoneAbbr = strTimeZoneAbbr + ",M" + dtDayLightTimeStart.Month + "." +
-                                     startWeekNumberOfMonth + "." + dtDayLightTimeStart.Day + "/" + dtDayLightTimeStart.Hour +
-                                     ",M" + dtDayLightTimeEnd.Month + "." + endWeekNumberOfMonth + "." + dtDayLightTimeEnd.Day + "/" + dtDayLightTimeEnd.Hour;
+                                     startWeekNumberOfMonth + "." + (int)dtDayLightTimeStart.DayOfWeek + "/" + dtDayLightTimeStart.Hour +
+                                     ",M" + dtDayLightTimeEnd.Month + "." + endWeekNumberOfMonth + "." + (int)dtDayLightTimeEnd.DayOfWeek + "/" + dtDayLightTimeEnd.Hour;
 
                 }
                 var strControllerTimezoneCommand = strTimeZoneAbbr+ ";" ;

@@ -18,6 +18,11 @@ namespace VeltaTor
         #region Private Functions
 
         /// <summary>
+        /// Serializes the calls of the native encryption functions
+        /// </summary>
+        private static readonly object _lockNativeEncryption = new object();
+
+        /// <summary>
         /// Encrypts the data using the native encryption functions
         /// </summary>
         /// <param name="plainData">Data to encrypt</param>
@@ -27,7 +32,7 @@ namespace VeltaTor
         {
             try
             {
-                lock (new object())
+                lock (_lockNativeEncryption)
                 {
                     uint lplainDatasize = Convert.ToUInt32(plainData.Length);
                     uint lpEncryptedDataSize = 0;
@@ -83,7 +88,7 @@ namespace VeltaTor
         {
             try
             {
-                lock (new object())
+                lock (_lockNativeEncryption)
                 {
                     uint lpEncryptedDataLength = Convert.ToUInt32(dataLength);
                     uint lpDataLen = 0;
@@ -95,6 +100,10 @@ namespace VeltaTor
                         {
                             IntPtr decPtr = (IntPtr)b;
                             int IsError = NativeMethods.vertx_decrypt(encryptedData, lpEncryptedDataLength, decPtr, (uint)_objMiriVel.MaxByteLength, ref lpDataLen, key);
+                            if (IsError != 0)
+                            {
+                                throw new InvalidOperationException("vertx_decrypt failed with error " + IsError);
+                            }
                         }
                     }
                     StringBuilder plainString = new StringBuilder();
@@ -130,7 +139,7 @@ namespace VeltaTor
         {
             try
             {
-                lock (new object())
+                lock (_lockNativeEncryption)
                 {
                     uint lpEncryptedDataLength = Convert.ToUInt32(dataLength);
                     uint lpDataLen = 0;
@@ -142,10 +151,14 @@ namespace VeltaTor
                         {
                             IntPtr decPtr = (IntPtr)b;
                             int IsError = NativeMethods.vertx_decrypt(encryptedData, lpEncryptedDataLength, decPtr, (uint)_objMiriVel.MaxByteLength, ref lpDataLen, key);
+                            if (IsError != 0)
+                            {
+                                throw new InvalidOperationException("vertx_decrypt failed with error " + IsError);
+                            }
                         }
                     }
 
-                    return decryptedData;
+                    return decryptedData.Take((int)lpDataLen).ToArray();
                 }
             }
             catch (Exception ex)

@@ -123,7 +123,7 @@ namespace VeltaTor
                     }
                 }
 
-                if (strTempDataReceived.Length == 0)
+                if (string.IsNullOrEmpty(strTempDataReceived))
                 {
                     return; 
                 }

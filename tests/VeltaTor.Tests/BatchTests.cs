@@ -48,6 +48,7 @@ namespace VeltaTor.Tests
                     objConnected.SdServer.WaitFor(strEvent);
                 }
                 Assert.Contains("0030;0043;/mnt/flash/TaskConfig/DoorGroups;", objConnected.Controller.Received);
+                Assert.Contains("0088;0037;GMT0BST,M3.5.0/1,M10.5.0/2;", objConnected.Controller.Received);
                 Assert.Contains("I(1)=O(1)\nG(1)=S(1)", objConnected.Controller.Received.Replace("\r", ""));
                 Assert.Equal("4\t4\t4\t0", Helpers.Query("SELECT EBI_CommandsGenerated, EBI_CommandsExecuted, EBI_CommandsPassed, EBI_CommandsFailed FROM Edge_BatchItems WHERE EBI_BatchItemID = 11"));
                 Assert.Equal("0", Helpers.Query("SELECT COUNT(*) FROM Edge_CommandsQueue WHERE CQ_ControllerID = 1 AND CQ_Status <> 'Passed'"));
@@ -128,6 +129,9 @@ namespace VeltaTor.Tests
             using (var objConnected = new Helpers.ConnectedController())
             {
                 objConnected.MiriVel.ControllerResponseWaitMilliseconds = 1000;
+                // recorded commands whose ids hold the ids of the new ones, as 112 holds 12
+                var intNextCommandId = int.Parse(Helpers.Query("SELECT COALESCE(MAX(CQ_CommandID), 0) + 1 FROM Edge_CommandsQueue"));
+                objConnected.MiriVel.ControllerBatchExecutionPropertiesList["1"].PassedCommands.Append("," + string.Join(",", Enumerable.Range(intNextCommandId, 20).Select(x => "1" + x)));
                 objConnected.Controller.BatchAnswers.Enqueue("1030;0010;");
                 objConnected.Controller.BatchAnswers.Enqueue("9910;0015;1007;");
                 objConnected.Controller.BatchAnswers.Enqueue("");
@@ -139,6 +143,42 @@ namespace VeltaTor.Tests
                 Assert.Equal("3\t1\t2", Helpers.Query("SELECT EBI_CommandsExecuted, EBI_CommandsPassed, EBI_CommandsFailed FROM Edge_BatchItems WHERE EBI_BatchItemID = 41"));
                 Assert.Equal("85058", objConnected.SdServer.WaitFor("EXECUTEEXE Response for BatchItemID 41 is not received")[1]);
                 Assert.DoesNotContain("1", objConnected.MiriVel.ConnectedControllers);
+            }
+        }
+
+        [Fact]
+        public void FilesThatCannotBeWrittenAreNotSent()
+        {
+            Helpers.ResetDatabase();
+            using (var objConnected = new Helpers.ConnectedController())
+            {
+                // the flat files are written through the temporary file, the card database build takes its log file from the support files
+                var strTempFile = Path.Combine(objConnected.MiriVel.LocalFileGenerationPath, objConnected.MiriVel.LocalTempFileName);
+                var strBuildLog = Path.Combine(objConnected.MiriVel.LocalFileGenerationPath, "EdgeSupportFiles", "BDLogFile.txt");
+                File.Delete(strTempFile);
+                Directory.CreateDirectory(strTempFile);
+                try
+                {
+                    Submit(objConnected, "1");
+                    Assert.Equal("Complete", WaitForBatchStatus("1"));
+                    Assert.DoesNotContain("0032;0010;", objConnected.Controller.Received);
+                }
+                finally
+                {
+                    Directory.Delete(strTempFile);
+                }
+
+                File.Delete(strBuildLog);
+                Directory.CreateDirectory(strBuildLog);
+                try
+                {
+                    Submit(objConnected, "3");
+                    Assert.Equal("Failed", WaitForBatchStatus("3"));
+                }
+                finally
+                {
+                    Directory.Delete(strBuildLog);
+                }
             }
         }
 

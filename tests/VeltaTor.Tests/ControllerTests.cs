@@ -94,8 +94,11 @@ namespace VeltaTor.Tests
                 objConnected.Controller.Send(Helpers.Message("1089", "0;1;5;"));
                 Assert.Equal("Monitor", objConnected.SdServer.WaitFor("Controller Front Door status: Active")[2]);
 
+                // a message shorter than its length field is only logged
+                objConnected.Controller.Send("1069;0050;");
                 objConnected.Controller.Send(Helpers.Message("1111", "odd;"));
                 objConnected.SdServer.WaitFor("Uncategorized data 1111;0014;odd; received from controller Front Door");
+                Assert.DoesNotContain(objConnected.SdServer.Events, x => x.Split(',')[1] == "85128");
             }
         }
     }

@@ -1,4 +1,7 @@
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
 using Xunit;
 
 namespace VeltaTor.Tests
@@ -50,6 +53,27 @@ namespace VeltaTor.Tests
                 objConnected.SdServer.WaitFor("Controller Front Door was disconnected by the Edge service");
                 Assert.EndsWith("0096;0013;32;", objConnected.Controller.Received);
                 Assert.DoesNotContain("1", objConnected.MiriVel.ConnectedControllers);
+            }
+        }
+
+        [Fact]
+        public void ExtractedBinaryFileIsSavedAsTheControllerSentIt()
+        {
+            using (var objService = new Helpers.RunningService())
+            {
+                var objMiriVel = objService.MiriVel;
+                var objRalveRia = new RalveRia(objMiriVel);
+                var byteKey = Encoding.ASCII.GetBytes("0123456789abcdef0123456789abcdef");
+                typeof(RalveRia).GetField("_byteEncryptionKey", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(objRalveRia, byteKey);
+                objMiriVel.ControllerPropertiesList["1"].ControllerCurrentFileName = objMiriVel.FileNameIdentDb;
+                var byteContent = Encoding.ASCII.GetBytes("1001 12345");
+
+                // the 1033 message of an encrypting controller: its length, then the encrypted message
+                var byteMessage = (byte[])typeof(RalveRia).GetMethod("GetEncryptedString", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(objRalveRia, new object[] { Encoding.ASCII.GetBytes("1033;0020;").Concat(byteContent).ToArray(), byteKey });
+                typeof(RalveRia).GetMethod("SaveFilesFromController", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(objRalveRia, new object[] { byteMessage, "", byteMessage.Length, "1" });
+
+                Assert.Equal(byteContent, File.ReadAllBytes(Path.Combine(objMiriVel.LocalFileGenerationPath, objMiriVel.WorkingFolder, "1", objMiriVel.FileNameIdentDb)));
             }
         }
 
