@@ -173,6 +173,7 @@ namespace VeltaTor
                 var strControllerId = _objMiriVel.ControllerPropertiesList.Where(x => x.Value.IpAddress == strRemoteAddress).Select(x => x.Key).FirstOrDefault();
                 lock (_lstControllerSockets)
                 {
+                    _lstControllerSockets.RemoveAll(x => !x.Connected);
                     _lstControllerSockets.Add(socketAccepted);
                 }
                 if (strControllerId != null)
@@ -283,11 +284,12 @@ namespace VeltaTor
             {
                 if (_objMiriVel.SocketSdServer == null || _objMiriVel.boolReconnectSDServer)
                 {
+                    Socket socketSdServer = null;
                     try
                     {
                         var strAddress = _objMiriVel.IsIPV6Enabled ? _objMiriVel.MachineName : _objMiriVel.TorvodorEdgeserviceIpAddress;
                         var ipAddress = Dns.GetHostAddresses(strAddress)[0];
-                        var socketSdServer = new Socket(ipAddress.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+                        socketSdServer = new Socket(ipAddress.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
                         socketSdServer.Connect(new IPEndPoint(ipAddress, _objMiriVel.SdServerCommunicationPort));
                         if (_objMiriVel.SocketSdServer != null)
                         {
@@ -300,6 +302,10 @@ namespace VeltaTor
                     }
                     catch (SocketException ex)
                     {
+                        if (socketSdServer != null)
+                        {
+                            socketSdServer.Close();
+                        }
                         _objMiriVel.WriteLogFile("0", "Connecting with SDServer failed: " + ex.Message, MiriVel.DebugLevel.Low, _objMiriVel.ConfiguredLoggingLevel);
                     }
                 }
